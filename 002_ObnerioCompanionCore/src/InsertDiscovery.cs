@@ -7,6 +7,12 @@ using System.Text.Json;
 
 namespace Obnerio.Companion.Core;
 
+public sealed record Insert(string Label, string Directory, int Pid, string CreatedAt)
+{
+    // The window lists inserts without a DisplayMemberPath.
+    public override string ToString() => Label;
+}
+
 /// <summary>
 /// Finds live plug-in inserts under root on Windows; on other platforms, or when root is absent,
 /// the result is empty.

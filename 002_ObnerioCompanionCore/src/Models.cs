@@ -113,5 +113,11 @@ public sealed record CompanionPaths(string Install, string Data)
 
 public sealed record StartOptions(Workflow Workflow, string? Plugin,
     string? WrapperDirectory = null, string? AdvertiseAddress = null, string? Resources = null,
-    ConnectionMethod Method = ConnectionMethod.Network, UsbKind? UsbKind = null,
+    ConnectionMethod Method = ConnectionMethod.Wifi, UsbKind? UsbKind = null,
     string? UsbDeviceId = null, int? UsbLocalPort = null);
+
+public enum Workflow { Standalone, Daw }
+
+public enum ConnectionMethod { Wifi, Usb }
+
+public enum UsbKind { AppleMobileDevice, AndroidAdb }

@@ -6,7 +6,7 @@ namespace Obnerio.Companion.Core;
 
 public sealed record UsbDevice(UsbKind Kind, string Id, string Name)
 {
-    public string Label => Name + " · " + (Kind == UsbKind.Apple ? "iPhone/iPad" : "Android");
+    public string Label => Name + " · " + (Kind == UsbKind.AppleMobileDevice ? "iPhone/iPad" : "Android");
     public override string ToString() => Label;
 }
 
@@ -37,7 +37,7 @@ public static class UsbDevices
             // Android ids may also contain '.' and '_'.
             if (string.IsNullOrWhiteSpace(id) || id.Length > 80 || !id.All(c =>
                     char.IsAsciiLetterOrDigit(c) || c == '-' ||
-                    (kind == UsbKind.Android && (c == '.' || c == '_'))) ||
+                    (kind == UsbKind.AndroidAdb && (c == '.' || c == '_'))) ||
                 string.IsNullOrWhiteSpace(name) || name.Length > 120 ||
                 name.Any(char.IsControl) || !ids.Add(id))
                 throw new InvalidDataException("The USB device list is invalid.");
