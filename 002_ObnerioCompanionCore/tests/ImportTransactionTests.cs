@@ -23,7 +23,7 @@ public sealed class ImportTransactionTests : IDisposable
         var transaction = new ImportTransaction(job);
         using var helper = new HelperJob(paths.Backend,
             ["--desktop-import-presets", paths.Library, "--cancel-dir", job, .. files], paths.Data);
-        var completion = helper.CompleteAsync(TimeSpan.FromSeconds(30));
+        var completion = helper.CompleteAsync();
         while (cancel && !completion.IsCompleted)
         {
             transaction.Refresh();

@@ -121,3 +121,24 @@ public sealed class FilesTests : IDisposable
         Assert.Equal(["settings.json"], Directory.GetFiles(folder).Select(Path.GetFileName));
     }
 }
+
+public sealed class InsertDiscoveryTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("obnerio-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void RequireNoLiveInsertRefusesAnInstalledBinaryInUse()
+    {
+        var binary = Path.Combine(folder, "Obnerio Native Research.vst3");
+        InsertDiscovery.RequireNoLiveInsert(Path.Combine(folder, "instances"), binary);
+        File.WriteAllBytes(binary, [1]);
+        InsertDiscovery.RequireNoLiveInsert(Path.Combine(folder, "instances"), binary);
+        using (new FileStream(binary, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            var error = Assert.Throws<IOException>(() => InsertDiscovery.RequireNoLiveInsert(Path.Combine(folder, "instances"), binary));
+            Assert.Contains("in use", error.Message);
+        }
+    }
+}
