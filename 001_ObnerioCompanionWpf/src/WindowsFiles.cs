@@ -13,7 +13,8 @@ public static class WindowsFiles
     /// </summary>
     public static void PrivateDirectory(string path)
     {
-        var user = WindowsIdentity.GetCurrent().User ?? throw new IOException("Windows could not identify this account.");
+        using var account = WindowsIdentity.GetCurrent();
+        var user = account.User ?? throw new IOException("Windows could not identify this account.");
         var security = new DirectorySecurity();
         security.SetOwner(user);
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);

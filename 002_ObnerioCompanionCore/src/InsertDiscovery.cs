@@ -150,7 +150,8 @@ public static class InsertDiscovery
     private static void VerifyPrivate(string path, bool directory)
     {
         Files.RejectLinks(path);
-        var user = WindowsIdentity.GetCurrent().User ?? throw new IOException("Windows could not identify this account.");
+        using var account = WindowsIdentity.GetCurrent();
+        var user = account.User ?? throw new IOException("Windows could not identify this account.");
         var local = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
         // Both ACL checks require the current user to own the path and inheritance to be disabled.
         FileSystemSecurity security = directory
