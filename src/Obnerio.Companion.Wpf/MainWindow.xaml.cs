@@ -112,7 +112,7 @@ public partial class MainWindow : Window
 
     private string? NativeResources => NativePluginDiscovery.FindResources();
 
-    private bool ResourcesExist => File.Exists(paths.Backend) && File.Exists(paths.Engine);
+    private bool BackendAndEngineExist => File.Exists(paths.Backend) && File.Exists(paths.Engine);
 
     private void Update()
     {
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         {
             NativeStatus.Text = "Native’s installed model content was not found. Reinstall Native before starting Companion.";
         }
-        if (!ResourcesExist)
+        if (!BackendAndEngineExist)
         {
             NativeStatus.Text = "The Windows companion is missing its backend or audio engine. Install the complete preview package.";
         }
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
             !snapshot.Active && !helperBusy;
         // DAW mode also needs a chosen insert. The connection check only applies to the selected
         // method.
-        StartButton.IsEnabled = !snapshot.Active && !helperBusy && ResourcesExist && PluginExists &&
+        StartButton.IsEnabled = !snapshot.Active && !helperBusy && BackendAndEngineExist && PluginExists &&
             NativeResources is not null &&
             (Method == ConnectionMethod.Usb ? UsbDeviceChoice.SelectedItem is UsbDevice :
                 NetworkChoice.SelectedItem is Adapter) &&
@@ -168,9 +168,9 @@ public partial class MainWindow : Window
         PairingHelp.Text = Method == ConnectionMethod.Usb
             ? "On the selected tablet, choose USB cable in Obnerio and enter this six-digit code."
             : "Use the six-digit code if you connect manually.";
-        ResetButton.IsEnabled = !snapshot.Active && !helperBusy && ResourcesExist;
-        ImportButton.IsEnabled = !helperBusy && ResourcesExist;
-        CompatibilityReportMenu.IsEnabled = !helperBusy && ResourcesExist && !string.IsNullOrWhiteSpace(plugin);
+        ResetButton.IsEnabled = !snapshot.Active && !helperBusy && BackendAndEngineExist;
+        ImportButton.IsEnabled = !helperBusy && BackendAndEngineExist;
+        CompatibilityReportMenu.IsEnabled = !helperBusy && BackendAndEngineExist && !string.IsNullOrWhiteSpace(plugin);
         // A QR window must not outlive the session it shows.
         if (!snapshot.Active) qr?.Close();
     }
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
 
     private async Task RefreshUsbAsync()
     {
-        if (session.State.Active || helperBusy || !ResourcesExist) return;
+        if (session.State.Active || helperBusy || !BackendAndEngineExist) return;
         helperBusy = true;
         Update();
         // The previous device is remembered by Id and reselected after the refresh. If that tablet
@@ -446,8 +446,8 @@ public partial class MainWindow : Window
     {
         await Run(async () =>
         {
-            // The same message is shown when a helper is busy or resources are missing.
-            if (session.State.Active || helperBusy || !ResourcesExist)
+            // The same message is shown when a helper is busy or the backend or engine is missing.
+            if (session.State.Active || helperBusy || !BackendAndEngineExist)
             {
                 NoticeLabel.Text = "Stop Companion before resetting Wi-Fi pairing.";
                 return;
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
     {
         await Run(async () =>
         {
-            if (helperBusy || !ResourcesExist) return;
+            if (helperBusy || !BackendAndEngineExist) return;
             var picker = new OpenFileDialog
             {
                 Title = "Import Native presets",
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
     private async void CompatibilityReport_Click(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         // plugin is non-blank past this guard, which the null-forgiving use below relies on.
-        if (helperBusy || !ResourcesExist || string.IsNullOrWhiteSpace(plugin))
+        if (helperBusy || !BackendAndEngineExist || string.IsNullOrWhiteSpace(plugin))
         {
             NoticeLabel.Text = "Choose Native before saving its compatibility report.";
             return;
